@@ -1,0 +1,7 @@
+namespace Patcher.Client
+{
+    public enum FileRequestResult
+    {
+        Updated, NoUpdateNeeded, Error
+    }
+}

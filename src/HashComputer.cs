@@ -1,0 +1,32 @@
+using System.IO;
+using System.Security.Cryptography;
+
+namespace Patcher
+{
+	/// <summary>
+	/// Static helper that hashes a stream or file with SHA-512; the private constructor keeps it
+	/// from being instantiated.
+	/// </summary>
+	public sealed class HashComputer
+	{
+		private HashComputer()
+		{
+		}
+
+		public static byte[] Compute( Stream inStream )
+		{
+			SHA512 hasher = new SHA512Managed( );
+			return hasher.ComputeHash( inStream );
+		}
+
+		/// <summary>
+		/// Opens for read-write with shared access, so the call fails on a read-only file even
+		/// though it only reads.
+		/// </summary>
+		public static byte[] Compute( string filename )
+		{
+			using ( FileStream inStream = File.Open( filename, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite ) )
+				return Compute( inStream );
+		}
+	}
+}

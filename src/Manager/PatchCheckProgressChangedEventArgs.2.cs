@@ -1,0 +1,6 @@
+using Patcher.Client;
+
+namespace Patcher.Manager
+{
+    public delegate void PatchCheckProgressChangedEventHandler(object sender, PatchCheckProgressChangedEventArgs e);
+}

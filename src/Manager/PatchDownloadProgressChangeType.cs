@@ -1,0 +1,12 @@
+using Patcher.Client;
+
+namespace Patcher.Manager
+{
+    public enum PatchDownloadProgressChangeType
+    {
+        FileStarted,
+        FileCompleted,
+        Update,
+        Error
+    }
+}

@@ -1,0 +1,7 @@
+namespace Patcher.Manager
+{
+    public enum PatchResult
+    {
+        UpdateSucceeded, UpdateFailed, NoUpdateNeeded
+    }
+}
