@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using Patcher.Client;
+using Patcher.Files;
+using Patcher.Manager;
+using Xunit;
+
+namespace Patcher.Tests
+{
+    public sealed class PatchManagerTests : IDisposable
+    {
+        private readonly PatchServer mServer = new PatchServer();
+        private readonly string mLocal = Directory.CreateTempSubdirectory().FullName;
+
+        public void Dispose()
+        {
+            mServer.Dispose();
+        }
+
+        private static List<string> Record(PatchManager manager)
+        {
+            var events = new List<string>();
+            manager.FileRequestFailed += (sender, e) => events.Add("FileRequestFailed " + e.Reason);
+            manager.PatchDataLoadSucceeded += (sender, e) => events.Add("PatchDataLoadSucceeded");
+            manager.PatchDataLoadFailed += (sender, e) => events.Add("PatchDataLoadFailed");
+            manager.PatchSucceeded += (sender, e) => events.Add("PatchSucceeded");
+            manager.PatchFailed += (sender, e) => events.Add("PatchFailed");
+            return events;
+        }
+
+        [Fact]
+        public void PatchFillsAnEmptyFolderThenFindsNothingToDo()
+        {
+            PatcherFile top = mServer.Add("top.txt", new byte[] { 1, 2, 3 });
+            PatcherFile nested = mServer.Add("sub/nested.bin", new byte[5000]);
+            mServer.Publish(top, nested);
+            var manager = new PatchManager();
+
+            Assert.Equal(PatchResult.UpdateSucceeded, manager.Patch(mLocal, mServer.Url));
+            var listed = new PatcherDataFile();
+            listed.Load(Path.Combine(mServer.Root, PatcherDataFile.DefaultName));
+            Assert.Equal(2, listed.Files.FileCount);
+            foreach (PatcherFile file in listed.Files)
+            {
+                string local = Path.Combine(mLocal, file.LocalFile);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(mServer.Root, file.LocalFile)), File.ReadAllBytes(local));
+                Assert.Equal(file.LastModifiedTimeUtc, File.GetLastWriteTimeUtc(local));
+            }
+
+            mServer.Requests.Clear();
+            Assert.Equal(PatchResult.NoUpdateNeeded, manager.Patch(mLocal, mServer.Url));
+            Assert.All(mServer.Requests, path => Assert.Equal("/" + PatcherVersionFile.DefaultName, path));
+        }
+
+        [Fact]
+        public void PatchFailsWithoutAVersionFile()
+        {
+            var manager = new PatchManager();
+            List<string> events = Record(manager);
+
+            Assert.Equal(PatchResult.UpdateFailed, manager.Patch(mLocal, mServer.Url));
+            Assert.Equal(new[] { "FileRequestFailed FileNotFound", "PatchDataLoadFailed", "PatchFailed" }, events);
+        }
+
+        [Fact]
+        public void DataFileWithAnUnsafePathIsRefused()
+        {
+            var unsafeFile = new PatcherFile();
+            unsafeFile.LocalFile = unsafeFile.RemoteFile = "../x";
+            mServer.Publish(unsafeFile);
+
+            Assert.Throws<SerializationException>(() => new PatcherDataFile().Load(Path.Combine(mServer.Root, PatcherDataFile.DefaultName)));
+
+            var manager = new PatchManager();
+            List<string> events = Record(manager);
+            Assert.Equal(PatchResult.UpdateFailed, manager.Patch(mLocal, mServer.Url));
+            Assert.Equal(new[] { "PatchDataLoadFailed", "PatchFailed" }, events);
+        }
+
+        [Fact]
+        public void CheckCompletedReportsTheWorkAndCanCancelIt()
+        {
+            PatcherFile first = mServer.Add("first.bin", new byte[300]);
+            first.FileSizeCompressed = 100;
+            PatcherFile second = mServer.Add("dir/second.bin", new byte[50]);
+            mServer.Publish(first, second);
+            var manager = new PatchManager();
+            PatchCheckCompletedEventArgs seen = null;
+            manager.CheckCompleted += (sender, e) => { seen = e; e.Cancel = true; };
+
+            Assert.Equal(PatchResult.UpdateFailed, manager.Patch(mLocal, mServer.Url));
+            Assert.Equal(2, seen.FileCount);
+            Assert.Equal(150, seen.BytesToDownload);
+            Assert.Equal(350, seen.BytesOnDisk);
+            Assert.Empty(Directory.GetFileSystemEntries(mLocal));
+        }
+
+        [Fact]
+        public void LoginIsAskedForAndRetried()
+        {
+            mServer.Publish(mServer.Add("secret.txt", new byte[] { 42 }));
+            mServer.Login = "user:pass";
+            var manager = new PatchManager();
+            List<string> events = Record(manager);
+            manager.FileRequestFailed += (sender, e) =>
+            {
+                manager.Username = "user";
+                manager.Password = "pass";
+                e.Retry = e.Reason == FileRequestFailureReason.AuthorizationRequired;
+            };
+
+            Assert.Equal(PatchResult.UpdateSucceeded, manager.Patch(mLocal, mServer.Url));
+            Assert.Equal(new[] { "FileRequestFailed AuthorizationRequired", "PatchDataLoadSucceeded", "PatchSucceeded" }, events);
+            Assert.Equal(new byte[] { 42 }, File.ReadAllBytes(Path.Combine(mLocal, "secret.txt")));
+        }
+    }
+}
