@@ -259,7 +259,7 @@ namespace Patcher.Client
                         }
                     }
 
-                    Stream fileStream = new MemoryStream();
+                    FileStream fileStream;
 
                     //
                     // Check that the destination directory structure exists; create it otherwise.
@@ -271,10 +271,17 @@ namespace Patcher.Client
                     using (clientResponse)
                     {
                         long fileSize = clientResponse.ContentLength;
-                        var client = new System.Net.WebClient();
-                        client.Credentials = clientRequest.Credentials;
-                        client.DownloadFile(RequestData.RemoteFile, RequestData.LocalFile);
-                        client.Dispose();
+                        if (!TryCreateFile(RequestData.LocalFile, out fileStream))
+                            return FileRequestResult.Error;
+
+                        using (fileStream)
+                        using (Stream responseStream = clientResponse.GetResponseStream())
+                        {
+                            CopyStream(responseStream, fileStream, fileSize);
+
+                            // The file was opened with OpenOrCreate: cut off what is left of a longer old copy.
+                            fileStream.SetLength(fileStream.Position);
+                        }
                     } // using (clientResponse)
 
                     if (!DontWriteTimestamp)

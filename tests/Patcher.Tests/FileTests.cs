@@ -36,12 +36,13 @@ namespace Patcher.Tests
         }
 
         [Fact]
-        public void DontWriteTimestampLeavesTheWriteTime()
+        public void RequestOverALongerFileLeavesTheServedBytesAndTheWriteTime()
         {
             using var server = new PatchServer();
             server.Add("f.bin", new byte[] { 7, 8 });
             var request = new FileRequest();
             request.SetLocalFile(Directory.CreateTempSubdirectory().FullName, "f.bin");
+            File.WriteAllBytes(request.LocalFile, new byte[1000]);
             request.SetRemoteFile(server.Url, "f.bin");
             request.LastModifiedTimeUtc = new DateTime(2020, 1, 2, 3, 4, 0, DateTimeKind.Utc);
 

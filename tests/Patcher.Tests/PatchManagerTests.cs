@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using Patcher.Client;
 using Patcher.Files;
@@ -52,6 +53,25 @@ namespace Patcher.Tests
             mServer.Requests.Clear();
             Assert.Equal(PatchResult.NoUpdateNeeded, manager.Patch(mLocal, mServer.Url));
             Assert.All(mServer.Requests, path => Assert.Equal("/" + PatcherVersionFile.DefaultName, path));
+        }
+
+        [Fact]
+        public void DownloadReportsProgressAndFetchesEachFileOnce()
+        {
+            mServer.Publish(mServer.Add("large.bin", new byte[200000]));
+            var manager = new PatchManager();
+            var updates = new List<long>();
+            manager.DownloadProgressChanged += (sender, e) =>
+            {
+                if (e.ChangeType == PatchDownloadProgressChangeType.Update)
+                    updates.Add(e.BytesDownloadedInFile.Current);
+            };
+
+            Assert.Equal(PatchResult.UpdateSucceeded, manager.Patch(mLocal, mServer.Url));
+            Assert.True(updates.Count > 1);
+            Assert.Equal(updates.OrderBy(bytes => bytes), updates);
+            Assert.Equal(200000, updates[updates.Count - 1]);
+            Assert.Single(mServer.Requests, "/large.bin");
         }
 
         [Fact]
