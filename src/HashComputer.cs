@@ -19,13 +19,9 @@ namespace Patcher
 			return hasher.ComputeHash( inStream );
 		}
 
-		/// <summary>
-		/// Opens for read-write with shared access, so the call fails on a read-only file even
-		/// though it only reads.
-		/// </summary>
 		public static byte[] Compute( string filename )
 		{
-			using ( FileStream inStream = File.Open( filename, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite ) )
+			using ( FileStream inStream = File.Open( filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
 				return Compute( inStream );
 		}
 	}

@@ -50,7 +50,7 @@ namespace Patcher.Files
 
 		public void Load( string filename )
 		{
-			using ( FileStream inStream = File.Open( filename, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite ) )
+			using ( FileStream inStream = File.Open( filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
 				this.Load( inStream );
 		}
 

@@ -17,7 +17,7 @@ namespace Patcher.Files
 
 		public void Load( string filename )
 		{
-			// Read-only open, unlike the data file loader.
+			// Read-only open, like the data file loader.
 			using ( Stream inStream = File.OpenRead( filename ) )
 				this.Load( inStream );
 		}

@@ -225,21 +225,18 @@ namespace Patcher.Manager
 							// Download the files that are needed
 							foreach ( PatchItem item in patchList )
 							{
-
-								// All This to check is the file exists and if its ini ignore it.
-								if(item != null && item.File != null && item.File.LocalFile.ToLower().Contains(".ini"))
-								{
-									// Skipped files do not advance the patch counters, so the
-									// final progress may stay below 100%.
-									if(File.Exists(Path.Combine(localDirectory, item.File.LocalFile))){ continue; }
-								}
-
-
-							
 								mCurrentFile = item.File.LocalFile;
 
 								mProgressBytesFile.Current = 0;
 								mProgressBytesFile.Total = item.File.FileSizeCompressed;
+
+								// All This to check is the file exists and if its ini ignore it.
+								if(item != null && item.File != null && item.File.LocalFile.ToLower().Contains(".ini"))
+								{
+									// A kept file counts as done, so the final progress still
+									// reaches its totals.
+									if(File.Exists(Path.Combine(localDirectory, item.File.LocalFile))){ this.CompleteFile( item.File ); continue; }
+								}
 
 								// Hooked only now, so progress events come from the file being
 								// downloaded.
@@ -268,14 +265,7 @@ namespace Patcher.Manager
 										return PatchResult.UpdateFailed;
 								}
 
-								// Counters advance by the listed sizes, not by bytes actually
-								// received.
-								mProgressBytesFile.Current = mProgressBytesFile.Total;
-								mProgressBytesPatch.Current += item.File.FileSizeCompressed;
-								mProgressBytesPatchD.Current += item.File.FileSize;
-								mProgressFilesPatch.Current++;
-
-								this.RaiseDownloadProgressChanged( PatchDownloadProgressChangeType.FileCompleted );
+								this.CompleteFile( item.File );
 							}
 
 							this.RaisePatchSucceeded( );
@@ -294,6 +284,19 @@ namespace Patcher.Manager
 
 				this.RaisePatchFailed( );
 				return PatchResult.UpdateFailed;
+			}
+
+			/// <summary>
+			/// Counters advance by the listed sizes, not by bytes actually received.
+			/// </summary>
+			private void CompleteFile( PatcherFile file )
+			{
+				mProgressBytesFile.Current = mProgressBytesFile.Total;
+				mProgressBytesPatch.Current += file.FileSizeCompressed;
+				mProgressBytesPatchD.Current += file.FileSize;
+				mProgressFilesPatch.Current++;
+
+				this.RaiseDownloadProgressChanged( PatchDownloadProgressChangeType.FileCompleted );
 			}
 
 			/// <summary>

@@ -75,6 +75,27 @@ namespace Patcher.Tests
         }
 
         [Fact]
+        public void ExistingIniIsKeptAndCountedAsDone()
+        {
+            PatcherFile data = mServer.Add("data.bin", new byte[100]);
+            PatcherFile settings = mServer.Add("settings.ini", new byte[] { 1 });
+            mServer.Publish(data, settings);
+            string localSettings = Path.Combine(mLocal, "settings.ini");
+            File.WriteAllBytes(localSettings, new byte[] { 2, 2 });
+            File.SetLastWriteTimeUtc(localSettings, new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+            var manager = new PatchManager();
+            PatchDownloadProgressChangedEventArgs last = null;
+            manager.DownloadProgressChanged += (sender, e) => last = e;
+
+            Assert.Equal(PatchResult.UpdateSucceeded, manager.Patch(mLocal, mServer.Url));
+            Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(localSettings));
+            Assert.Equal(new byte[100], File.ReadAllBytes(Path.Combine(mLocal, "data.bin")));
+            Assert.Equal(("settings.ini", PatchDownloadProgressChangeType.FileCompleted), (last.CurrentFile, last.ChangeType));
+            Assert.Equal((2L, 2L), (last.FilesPatched.Current, last.FilesPatched.Total));
+            Assert.Equal((101L, 101L), (last.BytesDownloadedInPatch.Current, last.BytesDownloadedInPatch.Total));
+        }
+
+        [Fact]
         public void PatchFailsWithoutAVersionFile()
         {
             var manager = new PatchManager();
