@@ -18,6 +18,7 @@ namespace Patcher.Tests
         public void Dispose()
         {
             mServer.Dispose();
+            Directory.Delete(mLocal, true);
         }
 
         private static List<string> Record(PatchManager manager)

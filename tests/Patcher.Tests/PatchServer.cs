@@ -60,6 +60,7 @@ namespace Patcher.Tests
         public void Dispose()
         {
             mListener.Close();
+            Directory.Delete(Root, true);
         }
 
         private PatcherFile Describe(PatcherFile file, string name)
