@@ -33,7 +33,7 @@ namespace Patcher.Client
             if (IsFileLengthCorrect())
             {
                 if (RepairMode)
-                    return !IsFileTimestampCorrect();
+                    return !IsFileTimestampCorrect() || !IsFileHashCorrect();
                 else
                     return !IsFileTimestampCorrect();
             }
@@ -112,6 +112,11 @@ namespace Patcher.Client
         {
             FileInfo localFileInfo = GetFileInfo();
             return localFileInfo.Exists && (FileSize == -1 || localFileInfo.Length == FileSize);
+        }
+
+        private bool IsFileHashCorrect()
+        {
+            return Sha512 == null || Utility.CompareArray(HashComputer.Compute(LocalFile), Sha512);
         }
 
         private bool IsFileTimestampCorrect()
@@ -197,6 +202,12 @@ namespace Patcher.Client
             set { mRepairMode = value; }
         }
 
+        public byte[] Sha512
+        {
+            get { return mSha512; }
+            set { mSha512 = value; }
+        }
+
         public string Username
         {
             get { return mUsername; }
@@ -266,7 +277,10 @@ namespace Patcher.Client
                     //
                     string localDirectoryPath = Path.GetDirectoryName(RequestData.LocalFile);
                     if (!TryCreateDirectory(localDirectoryPath))
+                    {
+                        clientResponse.Close();
                         return FileRequestResult.Error;
+                    }
 
                     using (clientResponse)
                     {
@@ -283,6 +297,12 @@ namespace Patcher.Client
                             fileStream.SetLength(fileStream.Position);
                         }
                     } // using (clientResponse)
+
+                    if (!SkipVerification && !RequestData.IsFileHashCorrect())
+                    {
+                        RequestData.RaiseFileRequestFailed(FileRequestFailureReason.BadFileHash);
+                        return FileRequestResult.Error;
+                    }
 
                     if (!DontWriteTimestamp)
                         localFileInfo.LastWriteTimeUtc = RequestData.LastModifiedTimeUtc;

@@ -73,6 +73,10 @@ namespace Patcher.Files
 			{
 				throw new SerializationException( "Error loading patcher data file.", e );
 			}
+			catch ( ArgumentException e )
+			{
+				throw new SerializationException( "Error loading patcher data file.", e );
+			}
 
 			// The remote base address must be "safe"
 			if ( !FileRequest.IsSafeRemoteUrl( this.RemoteBaseAddress ) )
@@ -177,6 +181,9 @@ namespace Patcher.Files
 
 				// Throws on an empty string; otherwise ensures a trailing slash so relative names
 				// append.
+				if ( value.Length == 0 )
+					throw new ArgumentException( "The base address may not be empty.", "value" );
+
 				if ( value[ value.Length - 1 ] != '/' )
 					value += '/';
 

@@ -40,6 +40,9 @@ namespace Patcher.Files
 				// Parsed with the invariant culture; Save writes the "g" format, which has no
 				// seconds, matching the truncation below.
 				this.LastModifiedTimeUtc = DateTime.Parse( Utility.NullCheck( node[ "LastModified" ] ).InnerText, CultureInfo.InvariantCulture );
+
+				// The SHA-512 is optional; without it the downloaded file is not verified.
+				this.ExpectedHash = ( node[ "Sha512" ] != null ) ? Convert.FromBase64String( node[ "Sha512" ].InnerText ) : null;
 			}
 			catch ( FormatException e )
 			{
@@ -76,6 +79,9 @@ namespace Patcher.Files
 			writer.WriteEndElement( );
 
 			writer.WriteElementString( "LastModified", this.LastModifiedTimeUtc.ToString( "g", CultureInfo.InvariantCulture ) );
+
+			if ( this.ExpectedHash != null )
+				writer.WriteElementString( "Sha512", Convert.ToBase64String( this.ExpectedHash ) );
 		}
 
 		public void SetCompressedFile( string filename )
@@ -89,6 +95,19 @@ namespace Patcher.Files
 			FileInfo info = new FileInfo( filename );
 			this.LastModifiedTimeUtc = info.LastWriteTimeUtc;
 			this.FileSize = info.Length;
+			this.ExpectedHash = HashComputer.Compute( filename );
+		}
+
+		public byte[] ExpectedHash
+		{
+			get
+			{
+				return mExpectedHash;
+			}
+			set
+			{
+				mExpectedHash = value;
+			}
 		}
 
 		public long FileSizeCompressed
@@ -123,9 +142,9 @@ namespace Patcher.Files
 			}
 			set
 			{
-				// Drops seconds and milliseconds, so 12:34:56.789 is stored as 12:34:00 and the
+				// Drops everything below the minute, so 12:34:56.789 is stored as 12:34:00 and the
 				// "g" round trip compares equal.
-				mLastModifiedTimeUtc = value.Subtract( new TimeSpan( 0, 0, 0, value.Second, value.Millisecond ) );
+				mLastModifiedTimeUtc = value.Subtract( new TimeSpan( value.Ticks % TimeSpan.TicksPerMinute ) );
 			}
 		}
 

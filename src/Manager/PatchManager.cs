@@ -125,6 +125,10 @@ namespace Patcher.Manager
 						this.RaisePatchFailed( );
 						return PatchResult.UpdateFailed;
 					}
+					finally
+					{
+						File.Delete( tempFile );
+					}
 
 					// The data file is cached per pair of local folder and base URL, so separate
 					// installations do not share it.
@@ -231,7 +235,7 @@ namespace Patcher.Manager
 								mProgressBytesFile.Total = item.File.FileSizeCompressed;
 
 								// All This to check is the file exists and if its ini ignore it.
-								if(item != null && item.File != null && item.File.LocalFile.ToLower().Contains(".ini"))
+								if(item != null && item.File != null && item.File.LocalFile.ToLower().EndsWith(".ini"))
 								{
 									// A kept file counts as done, so the final progress still
 									// reaches its totals.
@@ -279,6 +283,7 @@ namespace Patcher.Manager
 				}
 				else
 				{
+					File.Delete( tempFile );
 					this.RaisePatchDataLoadFailed( );
 				}
 
@@ -368,6 +373,7 @@ namespace Patcher.Manager
 				ret.FileSize = file.FileSize;
 				ret.FileSizeCompressed = file.FileSizeCompressed;
 				ret.LastModifiedTimeUtc = file.LastModifiedTimeUtc;
+				ret.Sha512 = file.ExpectedHash;
 
 				ret.SetLocalFile( localDirectory, file.LocalFile );
 				ret.SetRemoteFile( remoteDirectory, file.RemoteFile );
@@ -411,7 +417,7 @@ namespace Patcher.Manager
 
 			// Variables
 			private PatchManager mManager;
-			private string mCurrentFile = null;
+			private string mCurrentFile = string.Empty;
 			private PatchProgress mProgressCheck = new PatchProgress( );
 			private PatchProgress mProgressBytesFile = new PatchProgress( );
 			private PatchProgress mProgressBytesPatch = new PatchProgress( );

@@ -62,7 +62,7 @@ namespace Patcher.Tests
             renamed.RemoteFile = "sub/remote.bin";
             renamed.FileSize = 10;
             renamed.FileSizeCompressed = -1;
-            renamed.LastModifiedTimeUtc = new DateTime(2021, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+            renamed.LastModifiedTimeUtc = new DateTime(2021, 5, 6, 7, 8, 9, DateTimeKind.Utc).AddTicks(1234);
             dataFile.Files.Add(renamed);
             var stream = new MemoryStream();
             dataFile.Save(stream);
@@ -74,6 +74,7 @@ namespace Patcher.Tests
             PatcherFile file = Assert.Single(loaded.Files.Cast<PatcherFile>());
             Assert.Equal(("sub/local.bin", "sub/remote.bin", 10L, -1L), (file.LocalFile, file.RemoteFile, file.FileSize, file.FileSizeCompressed));
             Assert.Equal(new DateTime(2021, 5, 6, 7, 8, 0), file.LastModifiedTimeUtc);
+            Assert.Equal(renamed.LastModifiedTimeUtc, file.LastModifiedTimeUtc);
 
             var versionFile = new PatcherVersionFile();
             versionFile.DataFile.LocalFile = versionFile.DataFile.RemoteFile = PatcherDataFile.DefaultName;

@@ -54,6 +54,23 @@ namespace Patcher.Tests
             mServer.Requests.Clear();
             Assert.Equal(PatchResult.NoUpdateNeeded, manager.Patch(mLocal, mServer.Url));
             Assert.All(mServer.Requests, path => Assert.Equal("/" + PatcherVersionFile.DefaultName, path));
+
+            // Repair mode finds changed bytes under the listed size and time.
+            string localNested = Path.Combine(mLocal, "sub/nested.bin");
+            DateTime written = File.GetLastWriteTimeUtc(localNested);
+            File.WriteAllBytes(localNested, Enumerable.Repeat((byte)1, 5000).ToArray());
+            File.SetLastWriteTimeUtc(localNested, written);
+            Assert.Equal(PatchResult.NoUpdateNeeded, manager.Patch(mLocal, mServer.Url));
+            manager.RepairMode = true;
+            Assert.Equal(PatchResult.UpdateSucceeded, manager.Patch(mLocal, mServer.Url));
+            Assert.Equal(new byte[5000], File.ReadAllBytes(localNested));
+
+            // A served file that differs from its listed hash is refused.
+            File.WriteAllBytes(Path.Combine(mServer.Root, "top.txt"), new byte[] { 3, 2, 1 });
+            File.Delete(Path.Combine(mLocal, "top.txt"));
+            List<string> events = Record(manager);
+            Assert.Equal(PatchResult.UpdateFailed, manager.Patch(mLocal, mServer.Url));
+            Assert.Equal(new[] { "PatchDataLoadSucceeded", "FileRequestFailed BadFileHash", "PatchFailed" }, events);
         }
 
         [Fact]
