@@ -1,5 +1,3 @@
-using Patcher.Client;
-
 namespace Patcher.Manager
 {
     public delegate void PatchCheckProgressChangedEventHandler(object sender, PatchCheckProgressChangedEventArgs e);
