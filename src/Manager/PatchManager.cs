@@ -135,21 +135,19 @@ namespace Patcher.Manager
 					string dataFilePath = PatcherDataFile.GetDefaultSavePath( localDirectory, patchBaseUrl );
 
 					// Download the data file
-					request = this.CreateRequestForDataFile( versionFile.DataFile, dataFilePath, patchBaseUrl );
+					request = this.CreateRequestForFile( versionFile.DataFile, dataFilePath, patchBaseUrl );
 					requestResult = request.Request( );
 
 					// Every result except Error continues, so an up-to-date cached data file is
 					// still loaded.
 					if ( requestResult != FileRequestResult.Error )
 					{
-						string dataFile = request.LocalFile;
-
 						// Load the data file
-						PatcherDataFile dataFileFiles = new PatcherDataFile( );
+						PatcherDataFile dataFile = new PatcherDataFile( );
 
 						try
 						{
-							dataFileFiles.Load( dataFile );
+							dataFile.Load( request.LocalFile );
 						}
 						catch ( SerializationException )
 						{
@@ -167,14 +165,14 @@ namespace Patcher.Manager
 						ArrayList patchList = new ArrayList( );
 
 						// Total is set before the loop so each check event can show a percentage.
-						mProgressCheck.Total = dataFileFiles.Files.FileCount;
+						mProgressCheck.Total = dataFile.Files.FileCount;
 
-						foreach ( PatcherFile file in dataFileFiles.Files )
+						foreach ( PatcherFile file in dataFile.Files )
 						{
 							mCurrentFile = file.LocalFile;
 							this.RaiseCheckProgressChanged( );
 
-							request = this.CreateRequestForDataFile( file, localDirectory, dataFileFiles.RemoteBaseAddress );
+							request = this.CreateRequestForFile( file, localDirectory, dataFile.RemoteBaseAddress );
 
 							if ( request.IsRequestNecessary( ) )
 							{
@@ -218,7 +216,7 @@ namespace Patcher.Manager
 							}
 
 							// Create any directories that are needed
-							foreach ( string dir in dataFileFiles.Directories )
+							foreach ( string dir in dataFile.Directories )
 							{
 								string path = Path.Combine( localDirectory, dir );
 
@@ -363,10 +361,7 @@ namespace Patcher.Manager
 				return ret;
 			}
 
-			/// <summary>
-			/// Despite the name, used both for the data file and for each listed file.
-			/// </summary>
-			private FileRequest CreateRequestForDataFile( PatcherFile file, string localDirectory, string remoteDirectory )
+			private FileRequest CreateRequestForFile( PatcherFile file, string localDirectory, string remoteDirectory )
 			{
 				// Generate a new FileRequest based on the patch info
 				FileRequest ret = this.CreateRequest( );
