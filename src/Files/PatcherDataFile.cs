@@ -24,10 +24,10 @@ namespace Patcher.Files
 		public static string GetDefaultSavePath( string localDirectory, string patchBaseUrl )
 		{
 			// Get paths
-			string appData = Environment.GetFolderPath( Environment.SpecialFolder.InternetCache );
-			string baseDir = Path.Combine( appData, "Fentetra Studios" );
-			string companyDir = Path.Combine( baseDir, "Patcher Client" );
-			string prodDir = Path.Combine( companyDir, "Patches" );
+			string cacheDir = Environment.GetFolderPath( Environment.SpecialFolder.InternetCache );
+			string companyDir = Path.Combine( cacheDir, "Fentetra Studios" );
+			string productDir = Path.Combine( companyDir, "Patcher Client" );
+			string patchesDir = Path.Combine( productDir, "Patches" );
 
 			// The separator run keeps, for example, "a"+"bc" and "ab"+"c" from producing the same
 			// key.
@@ -39,7 +39,7 @@ namespace Patcher.Files
 			Array.Copy( patchHash, patchHashGuid, 16 );
 
 			string fileKey = new Guid( patchHashGuid ).ToString( "D", CultureInfo.InvariantCulture );
-			return Path.Combine( prodDir, fileKey );
+			return Path.Combine( patchesDir, fileKey );
 		}
 
 		public void Clear()
