@@ -318,7 +318,7 @@ namespace Patcher.Client
             {
                 byte[] inBuffer = new byte[WebReadBufferSize];
 
-                int bytesNeeded = 0;
+                int bytesDownloaded = 0;
                 int bytesRead;
 
                 do
@@ -327,14 +327,14 @@ namespace Patcher.Client
                     // Read in a chunk of data from the server
                     //
                     bytesRead = inStream.Read(inBuffer, 0, inBuffer.Length);
-                    bytesNeeded += bytesRead;
+                    bytesDownloaded += bytesRead;
 
                     //
                     // Write it out to the file
                     //
                     outStream.Write(inBuffer, 0, bytesRead);
 
-                    RequestData.RaiseProgressChanged(bytesNeeded, bytesAvailable);
+                    RequestData.RaiseProgressChanged(bytesDownloaded, bytesAvailable);
                 }
                 while (bytesRead > 0);
             }
