@@ -38,7 +38,7 @@ namespace Patcher.Client
                 if (BytesTotal <= 0)
                     return 0.0f;
                 else
-                    return (float)((double)BytesDownloaded / (double)BytesTotal * 100.0);
+                    return (float)((double)BytesDownloaded / BytesTotal * 100.0);
             }
         }
     }

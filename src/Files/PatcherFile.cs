@@ -75,7 +75,7 @@ namespace Patcher.Files
 			if ( this.FileSizeCompressed != -1 )
 				writer.WriteAttributeString( "Compressed", this.FileSizeCompressed.ToString( CultureInfo.InvariantCulture ) );
 
-			writer.WriteString( (this.FileSize).ToString( CultureInfo.InvariantCulture ) );
+			writer.WriteString( this.FileSize.ToString( CultureInfo.InvariantCulture ) );
 			writer.WriteEndElement( );
 
 			writer.WriteElementString( "LastModified", this.LastModifiedTimeUtc.ToString( "g", CultureInfo.InvariantCulture ) );

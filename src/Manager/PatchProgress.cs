@@ -45,7 +45,7 @@ namespace Patcher.Manager
 				if ( this.Total <= 0 )
 					return 0.0f;
 
-				return ( float )( ( double )this.Current / ( double )this.Total * 100.0 );
+				return ( float )( ( double )this.Current / this.Total * 100.0 );
 			}
 		}
 
